@@ -1,4 +1,7 @@
+using System;
+using System.Buffers.Binary;
 using System.Diagnostics.CodeAnalysis;
+using System.Security.Cryptography;
 
 namespace Lanrenor;
 
@@ -53,4 +56,78 @@ public enum RemoteSupportState : byte
     Configuring = 5,
     Ready = 6,
     Failed = 7,
+}
+
+
+
+/// <summary>
+/// What the counter hands back for a remote support session: the RustDesk id and password, and
+/// whether the id is borrowed.
+/// </summary>
+public sealed record RemoteSupportSecret(string id, string password, bool borrowed);
+
+
+
+/// <summary>
+/// Opens the secret that the counter seals to the manager's P-256 public key carried by the
+/// ticket. Sealed layout, little-endian: [ushort n][n bytes: the counter's ephemeral public key,
+/// SubjectPublicKeyInfo][12-byte nonce][AES-256-GCM ciphertext][16-byte tag]. The AES key is
+/// HKDF-SHA256 of the ECDH secret, salted with SHA-256 of the ticket bytes, which are also the
+/// associated data. Plain text: [ushort n][n bytes UTF-8 id][ushort n][n bytes UTF-8 password]
+/// [byte borrowed].
+/// </summary>
+public static class RemoteSupport
+{
+    const int nonceSize = 12;
+    const int tagSize = 16;
+
+    /// <summary>
+    /// Null on any failure: missing or short bytes, another ticket or key, or a changed byte.
+    /// </summary>
+    public static RemoteSupportSecret? open(byte[] ticketBytes, ECDiffieHellman key, byte[]? sealedBytes)
+    {
+        try
+        {
+            if (sealedBytes == null || sealedBytes.Length < 2)
+                return null;
+
+            var span = sealedBytes.AsSpan();
+            int keyLength = BinaryPrimitives.ReadUInt16LittleEndian(span);
+            int cipherLength = span.Length - 2 - keyLength - nonceSize - tagSize;
+            if (cipherLength < 0)
+                return null;
+
+            using var peer = ECDiffieHellman.Create();
+            peer.ImportSubjectPublicKeyInfo(span.Slice(2, keyLength), out _);
+            var secret = key.DeriveRawSecretAgreement(peer.PublicKey);
+            var aesKey = HKDF.DeriveKey(HashAlgorithmName.SHA256, secret, 32, SHA256.HashData(ticketBytes), []);
+
+            var rest = span.Slice(2 + keyLength);
+            var plain = new byte[cipherLength];
+            using (var aes = new AesGcm(aesKey, tagSize))
+                aes.Decrypt(rest.Slice(0, nonceSize), rest.Slice(nonceSize, cipherLength), rest.Slice(nonceSize + cipherLength), plain, ticketBytes);
+
+            var reader = plain.AsSpan();
+            if (!readString(ref reader, out var id) || !readString(ref reader, out var password) || reader.Length < 1)
+                return null;
+            return new RemoteSupportSecret(id, password, reader[0] != 0);
+        }
+        catch (Exception)
+        {
+            return null;
+        }
+    }
+
+    static bool readString(ref Span<byte> reader, [NotNullWhen(true)] out string? value)
+    {
+        value = null;
+        if (reader.Length < 2)
+            return false;
+        int length = BinaryPrimitives.ReadUInt16LittleEndian(reader);
+        if (reader.Length < 2 + length)
+            return false;
+        value = System.Text.Encoding.UTF8.GetString(reader.Slice(2, length));
+        reader = reader.Slice(2 + length);
+        return true;
+    }
 }

@@ -28,6 +28,7 @@ namespace ZensaTor
         public static Setting setting = new Setting();
 
         public static bool isShuttingDown = false;
+        public static bool isPopReadOnly = false;
 
         // 잡은 mutex 핸들을 보유한다.
         private static Mutex? _instanceMutex;

@@ -47,6 +47,35 @@ public class Counter : IComparable, INotifyPropertyChanged
         return null;
     }
 
+    /// <summary>
+    /// POSTs body as JSON to /Manager/CounterUpdate for the counter, such as new { op = "resetAuth" }.
+    /// </summary>
+    public static Task<wHttpClientContext> update(string storeId, string counterId, object body)
+    {
+        return requestCounter("/Manager/CounterUpdate", storeId, counterId, body);
+    }
+
+    public static Task<wHttpClientContext> delete(string storeId, string counterId)
+    {
+        return requestCounter("/Manager/CounterDeleteCompletely", storeId, counterId, null);
+    }
+
+    /// <summary>
+    /// Both ids are encrypted and then URL-escaped into the query; the caller reads ok.
+    /// </summary>
+    private static async Task<wHttpClientContext> requestCounter(string path, string storeId, string counterId, object body)
+    {
+        wHttpClientContext context = new()
+        {
+            requestTimeout = 10_000
+        };
+        context.addRequestHeader("__auth", App.auth);
+        await wHttpClient.request("http", App.domainSet,
+            path + "?_storeId=" + Uri.EscapeDataString(App.encDec.encryptStr(storeId)) + "&_counterId=" + Uri.EscapeDataString(App.encDec.encryptStr(counterId)),
+            App.httpSuccessStatus, context, body);
+        return context;
+    }
+
     private static string ipLongToString(long v)
     {
         return $"{(v >> 24) & 0xFF}.{(v >> 16) & 0xFF}.{(v >> 8) & 0xFF}.{v & 0xFF}";

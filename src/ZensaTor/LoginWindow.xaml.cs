@@ -70,7 +70,7 @@ namespace ZensaTor
                 setUpdateStatus("Update_Running");
                 var apply = await Updater.applyAsync();
                 // 새 버전이 띄워지지 않았다면 로그인을 다시 쓸 수 있게 한다(성공하면 이 프로세스가 곧 끝난다)
-                setUpdateStatus(apply == Updater.ApplyResult.Failed ? "Update_LaunchFailed" : "Update_Failed", true);
+                setUpdateStatus(apply == Updater.ApplyResult.LaunchFailed ? "Update_LaunchFailed" : "Update_Failed", true);
             }
             catch (Exception e)
             {

@@ -164,6 +164,37 @@ public partial class MainWindow : Window, ILocalizable
             MessageBoxResult.None);
     }
 
+    /// <summary>
+    /// The tray's update entry. A started updater shuts this program down through the pipe, so
+    /// applyAsync returns only when the update did not happen.
+    /// </summary>
+    async void onUpdate()
+    {
+        if (_isUpdating)
+            return;
+
+        _isUpdating = true;
+        trayUpdateMenu.isEnabled = false;
+        try
+        {
+            Updater.Check check = await Updater.checkAsync();
+            if (check.result == Updater.CheckResult.Available)
+            {
+                Updater.ApplyResult apply = await Updater.applyAsync();
+                showUpdateMessage(apply == Updater.ApplyResult.LaunchFailed ? "Update_LaunchFailed" : "Update_Failed", MessageBoxImage.Error);
+            }
+            else if (check.result == Updater.CheckResult.UpToDate)
+                showUpdateMessage("Update_UpToDate", MessageBoxImage.Information);
+            else
+                showUpdateMessage("Update_CheckFailed", MessageBoxImage.Warning);
+        }
+        finally
+        {
+            _isUpdating = false;
+            trayUpdateMenu.isEnabled = true;
+        }
+    }
+
     void onLogout()
     {
         logout();

@@ -198,6 +198,16 @@ public class Manager : IComparable, INotifyPropertyChanged, wParentChildren
         Manager.map = map;
     }
 
+    /// <summary>
+    /// Swaps in a map without the manager, as the loads swap whole maps.
+    /// </summary>
+    public static void remove(Manager manager)
+    {
+        Dictionary<string, Manager> next = new(map);
+        next.Remove(manager._id);
+        setMap(next);
+    }
+
     public int CompareTo(object obj)
     {
         if (obj is not Manager manager)

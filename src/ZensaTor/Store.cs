@@ -44,6 +44,16 @@ namespace ZensaTor
 
         public static void setMap(Dictionary<string, Store> map) => Store.map = map;
 
+        /// <summary>
+        /// Swaps in a map without the store, as the loads swap whole maps.
+        /// </summary>
+        public static void remove(Store store)
+        {
+            Dictionary<string, Store> next = new(map);
+            next.Remove(store._id);
+            setMap(next);
+        }
+
         public int CompareTo(object obj)
         {
             if (obj is not Store other)

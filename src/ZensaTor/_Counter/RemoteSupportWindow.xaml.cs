@@ -14,7 +14,7 @@ using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Threading;
 using norveRio;
-using static Lanrenor.Localization;
+using static Lanrenor.Localize;
 
 namespace ZensaTor._Counter;
 
@@ -134,7 +134,7 @@ public partial class RemoteSupportWindow : Window, ILocalizable
             showError("Remote_ErrOffline");
             return;
         }
-        if (live.remoteSupportState == CounterRemoteSupportStateMonitor.Unknown)
+        if (live.remoteSupportState == Lanrenor.RemoteSupportLiveState.Unknown)
         {
             showError("Remote_ErrCounterOutdated");
             return;

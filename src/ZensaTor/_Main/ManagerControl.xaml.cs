@@ -177,7 +177,7 @@ namespace ZensaTor._Main
             {
                 Owner = Window.GetWindow(this),
                 _bossId = manager._bossId,
-                type = (manager._id == App.id) ? ManagerWindow.Type.My : ManagerWindow.Type.Edit,
+                type = (manager._id == App.id) ? ManagerWindow.Type.EditMe : ManagerWindow.Type.EditAnother,
                 manager = manager,
             };
             d.ShowDialog();
@@ -198,7 +198,7 @@ namespace ZensaTor._Main
             List<Manager> managers = listView.SelectedItems.Cast<Manager>().ToList();
             // Row positions are taken before the await because the selection may change while the
             // request runs.
-            List<int> indexes = listView.SelectedItems.Cast<Manager>().Select((listView.ItemsSource as List<Manager>).IndexOf).ToList();
+            List<int> indexes = listView.SelectedItems.Cast<Manager>().Select((i) => (listView.ItemsSource as List<Manager>).IndexOf(i)).ToList();
             if (wMessageBox.show(this, L.i.f("Account_DeleteAskFormat", managers.Select((i) => i.name).joined()), L.i["Common_DeleteAskTitle"], MessageBoxButton.YesNo, MessageBoxImage.Question, MessageBoxResult.No) != MessageBoxResult.Yes)
             {
                 return;
@@ -220,11 +220,10 @@ namespace ZensaTor._Main
             {
                 foreach (int i in indexes)
                 {
-                    Manager manager = Manager.getByIndex(i);
+                    Manager manager = (listView.ItemsSource as List<Manager>)[i];
                     // Year 1, January 2 stands in locally for the deletion date until the next
                     // refresh brings the server's value.
                     manager.deletedDate = new DateTime(1, 1, 2).Date;
-                    manager.deletedDateStr = manager.deletedDate.Date.ToString("yyyy-MM-dd");
                     manager.changed();
                 }
             }
@@ -238,7 +237,7 @@ namespace ZensaTor._Main
         async private void listViewContextMenuDeleteCompletely_Click(object sender, RoutedEventArgs e)
         {
             List<Manager> managers = listView.SelectedItems.Cast<Manager>().ToList();
-            List<int> indexes = listView.SelectedItems.Cast<Manager>().Select((listView.ItemsSource as List<Manager>).IndexOf).ToList();
+            List<int> indexes = listView.SelectedItems.Cast<Manager>().Select((i) => (listView.ItemsSource as List<Manager>).IndexOf(i)).ToList();
             if (wMessageBox.show(this, L.i.f("Account_DeleteCompletelyAskFormat", managers.Select((i) => i.name).joined()), L.i["Common_DeleteCompletelyAskTitle"], MessageBoxButton.YesNo, MessageBoxImage.Question, MessageBoxResult.No) != MessageBoxResult.Yes)
             {
                 return;
@@ -262,9 +261,11 @@ namespace ZensaTor._Main
                 // positions still to be removed.
                 foreach (int i in indexes.AsEnumerable().Reverse())
                 {
-                    Manager.remove(Manager.getByIndex(i));
+                    Manager.remove((listView.ItemsSource as List<Manager>)[i]);
                     (listView.ItemsSource as List<Manager>).RemoveAt(i);
                 }
+                // The plain list raises no change, so the view is told to read it again.
+                listView.Items.Refresh();
             }
             else if (context.responseContentBytes?.Length > 0)
             {

@@ -231,7 +231,7 @@ namespace ZensaTor._Main
         {
             List<Store> storeList = listView.SelectedItems.Cast<Store>().ToList();
             // Indexes are taken from the filtered, sorted ItemsSource before the await.
-            List<int> indexes = listView.SelectedItems.Cast<Store>().Select((listView.ItemsSource as List<Store>).IndexOf).ToList();
+            List<int> indexes = listView.SelectedItems.Cast<Store>().Select((i) => (listView.ItemsSource as List<Store>).IndexOf(i)).ToList();
             if (wMessageBox.show(this, L.i.f("Store_DeleteAskFormat", storeList.Select((i) => i.name).joined()), L.i["Common_DeleteAskTitle"], MessageBoxButton.YesNo, MessageBoxImage.Question, MessageBoxResult.No) != MessageBoxResult.Yes)
             {
                 return;
@@ -253,7 +253,7 @@ namespace ZensaTor._Main
             {
                 foreach (int i in indexes)
                 {
-                    Store store = Store.getByIndex(i);
+                    Store store = (listView.ItemsSource as List<Store>)[i];
                     // Year 1, January 2 stands in locally for the deletion date until the next
                     // refresh brings the server's value.
                     store.deletedDate = new DateTime(1, 1, 2).Date;
@@ -268,7 +268,7 @@ namespace ZensaTor._Main
         async private void listViewContextMenuDeleteCompletely_Click(object sender, RoutedEventArgs e)
         {
             List<Store> storeList = listView.SelectedItems.Cast<Store>().ToList();
-            List<int> indexes = listView.SelectedItems.Cast<Store>().Select((listView.ItemsSource as List<Store>).IndexOf).ToList();
+            List<int> indexes = listView.SelectedItems.Cast<Store>().Select((i) => (listView.ItemsSource as List<Store>).IndexOf(i)).ToList();
             if (wMessageBox.show(this, L.i.f("Store_DeleteCompletelyAskFormat", storeList.Select((i) => i.name).joined()), L.i["Common_DeleteCompletelyAskTitle"], MessageBoxButton.YesNo, MessageBoxImage.Question, MessageBoxResult.No) != MessageBoxResult.Yes)
             {
                 return;
@@ -292,9 +292,11 @@ namespace ZensaTor._Main
                 // positions still to be removed.
                 foreach (int i in indexes.AsEnumerable().Reverse())
                 {
-                    Store.remove(Store.getByIndex(i));
+                    Store.remove((listView.ItemsSource as List<Store>)[i]);
                     (listView.ItemsSource as List<Store>).RemoveAt(i);
                 }
+                // The plain list raises no change, so the view is told to read it again.
+                listView.Items.Refresh();
             }
             else if (context.responseContentBytes?.Length > 0)
             {
