@@ -46,7 +46,7 @@ namespace norveRio
             }
 
             var bytes = new byte[length];
-            Read(bytes, 0, length);
+            ReadExactly(bytes);
             value = Encoding.UTF8.GetString(bytes);
             return true;
         }
