@@ -208,7 +208,12 @@ public class NorveRioTests
         Assert.True(wJson.deserializeFile(out Setting? setting, settingPath));
         Assert.Equal(("idEnc", "pwEnc", "en-us"), (setting!.id, setting.pw, setting.language));
 
-        Assert.True(wJson.deserialize(out wHasher.Result? manifest, "{\"files\":[{\"n\":\"Languages/en-us.json\",\"h\":\"AB\",\"s\":12}]}"));
+        // The update manifest is read through its fields, as the server names them.
+        var manifestPath = Path.Combine(directory, "manifest.json");
+        File.WriteAllText(manifestPath, "{\"files\":[{\"n\":\"Languages/en-us.json\",\"h\":\"AB\",\"s\":12}]}");
+        Assert.True(wJson.deserializeFile(out wHasher.Result? manifest, manifestPath));
+        Assert.True(wJson.serializeFile(manifest, false, manifestPath));
+        Assert.True(wJson.deserializeFile(out manifest, manifestPath));
         Assert.Equal(("Languages/en-us.json", "AB", 12L), (manifest!.files![0].n, manifest.files[0].h, manifest.files[0].s));
 
         Assert.False(wJson.deserializeFile(out Setting? _, Path.Combine(directory, "missing.json")));
