@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics.CodeAnalysis;
 using System.IO;
+using System.Text;
 using System.Text.Json;
 
 namespace norveRio
@@ -55,22 +56,7 @@ namespace norveRio
 
         public static bool deserialize<T>([NotNullWhen(true)] out T? value, string? json)
         {
-            value = default;
-
-            if (json == null)
-            {
-                return false;
-            }
-
-            try
-            {
-                value = JsonSerializer.Deserialize<T>(json, options);
-            }
-            catch
-            {
-            }
-
-            return value != null;
+            return deserialize(out value, json == null ? null : Encoding.UTF8.GetBytes(json));
         }
 
         public static bool deserialize<T>([NotNullWhen(true)] out T? value, byte[]? utf8)
