@@ -123,8 +123,8 @@ public class NorveRioTests
         Assert.Equal("manager1", encDec.decryptStr(encrypted));
 
         Assert.Null(encDec.decryptStr("garbage"));
-        var middle = encrypted.Length / 2;
-        Assert.Null(encDec.decryptStr(encrypted.Substring(0, middle) + (encrypted[middle] == 'A' ? 'B' : 'A') + encrypted.Substring(middle + 1)));
+        // A changed IV byte still decrypts with valid padding, to another text that the check refuses.
+        Assert.Null(encDec.decryptStr(encrypted.Substring(0, 2) + (encrypted[2] == 'A' ? 'B' : 'A') + encrypted.Substring(3)));
         Assert.Null(new wEncDec(20260716, "test passphrase").decryptStr(encrypted));
     }
 
