@@ -42,7 +42,7 @@ public static class Wmsc
         if (_started)
             return;
 
-        start(managerId0, "", "relay.example;2.relay.example;3.relay.example;4.relay.example;5.relay.example", 2154, false, true, "");
+        start(managerId0, "", App.wmscDomains, App.wmscPort, false, true, "");
         setOnReceivedData(_onReceivedData);
         _started = true;
     }

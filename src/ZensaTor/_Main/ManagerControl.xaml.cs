@@ -264,8 +264,8 @@ namespace ZensaTor._Main
                     Manager.remove((listView.ItemsSource as List<Manager>)[i]);
                     (listView.ItemsSource as List<Manager>).RemoveAt(i);
                 }
-                // The plain list raises no change, so the view is told to read it again.
-                listView.Items.Refresh();
+                listView.ItemsSource = wParentChildrenStatic.calc<Manager>(Manager.getMap().Values, true);
+                updateListView();
             }
             else if (context.responseContentBytes?.Length > 0)
             {
