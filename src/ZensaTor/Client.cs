@@ -105,7 +105,7 @@ public class Client : IComparable
         context.addRequestHeader("__auth", App.auth);
         // The store id is encrypted and then URL-escaped because the encrypted text may hold
         // characters that are not valid in a query string.
-        await wHttpClient.request("http", App.domainSet,
+        await wHttpClient.request("https", App.domainSet,
             "/Manager/ClientGetList?_storeId=" + Uri.EscapeDataString(App.encDec.encryptStr(_storeId)),
             App.httpSuccessStatus, context);
         try

@@ -32,7 +32,7 @@ public class Counter : IComparable, INotifyPropertyChanged
             requestTimeout = 10_000
         };
         context.addRequestHeader("__auth", App.auth);
-        await wHttpClient.request("http", App.domainSet, path, App.httpSuccessStatus, context);
+        await wHttpClient.request("https", App.domainSet, path, App.httpSuccessStatus, context);
         try
         {
             if (context.responseStatusCode == HttpStatusCode.OK &&
@@ -70,7 +70,7 @@ public class Counter : IComparable, INotifyPropertyChanged
             requestTimeout = 10_000
         };
         context.addRequestHeader("__auth", App.auth);
-        await wHttpClient.request("http", App.domainSet,
+        await wHttpClient.request("https", App.domainSet,
             path + "?_storeId=" + Uri.EscapeDataString(App.encDec.encryptStr(storeId)) + "&_counterId=" + Uri.EscapeDataString(App.encDec.encryptStr(counterId)),
             App.httpSuccessStatus, context, body);
         return context;

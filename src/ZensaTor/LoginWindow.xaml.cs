@@ -164,7 +164,7 @@ namespace ZensaTor
             var context = new wHttpClientContext();
             context.requestTimeout = 10000;
             context.addRequestHeader("__auth", auth);
-            await wHttpClient.request("http", App.domainSet, "/Manager/Login", App.httpSuccessStatus, context);
+            await wHttpClient.request("https", App.domainSet, "/Manager/Login", App.httpSuccessStatus, context);
 
             if (context.responseStatusCode != System.Net.HttpStatusCode.OK)
             {

@@ -133,7 +133,7 @@ public class Manager : IComparable, INotifyPropertyChanged, wParentChildren
             requestTimeout = 10_000
         };
         context.addRequestHeader("__auth", App.auth);
-        await wHttpClient.request("http", App.domainSet, "/Manager/ManagerGetList",
+        await wHttpClient.request("https", App.domainSet, "/Manager/ManagerGetList",
             App.httpSuccessStatus, context);
         try
         {

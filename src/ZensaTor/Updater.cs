@@ -187,6 +187,8 @@ namespace ZensaTor
                 catch (Exception e)
                 {
                     wLogger.log(e, "[Update] Pipe server failed.");
+                    // The next apply starts the pipe again.
+                    _pipeStarted = false;
                     return;
                 }
 

@@ -113,7 +113,7 @@ namespace ZensaTor._Counter
                                              $"&name={System.Web.HttpUtility.UrlEncode(name)}" +
                                              $"&bindIps={encBindIps}" +
                                              $"&isDisabled={(isDisabled ? "true" : "false")}";
-                        await norveRio.wHttpClient.request("http", App.domainSet, "/Manager/CounterRegister", App.httpSuccessStatus, ctx);
+                        await norveRio.wHttpClient.request("https", App.domainSet, "/Manager/CounterRegister", App.httpSuccessStatus, ctx);
                         break;
                     case Type.Edit:
                         ctx.requestContent = $"_counterId={App.encDec.encryptStr(counter!._id)}" +
@@ -121,7 +121,7 @@ namespace ZensaTor._Counter
                                              $"&name={System.Web.HttpUtility.UrlEncode(name)}" +
                                              $"&bindIps={encBindIps}" +
                                              $"&isDisabled={(isDisabled ? "true" : "false")}";
-                        await norveRio.wHttpClient.request("http", App.domainSet, "/Manager/CounterUpdate", App.httpSuccessStatus, ctx);
+                        await norveRio.wHttpClient.request("https", App.domainSet, "/Manager/CounterUpdate", App.httpSuccessStatus, ctx);
                         break;
                 }
 

@@ -273,7 +273,7 @@ public partial class RemoteSupportWindow : Window, ILocalizable
         context.addRequestHeader("__auth", App.auth);
         // These status codes are accepted as responses to inspect; ServiceUnavailable and
         // BadRequest fall to the default branch with the optional reason header.
-        await wHttpClient.request("http", App.domainSet, "/Manager/RemoteSupportTicket",
+        await wHttpClient.request("https", App.domainSet, "/Manager/RemoteSupportTicket",
                                   statusCode => statusCode is HttpStatusCode.OK or HttpStatusCode.BadRequest or HttpStatusCode.Unauthorized
                                              or HttpStatusCode.Forbidden or HttpStatusCode.NotFound or HttpStatusCode.Conflict
                                              or HttpStatusCode.ServiceUnavailable,

@@ -210,7 +210,7 @@ namespace ZensaTor._Main
                 requestTimeout = 5000
             };
             context.addRequestHeader("__auth", App.auth);
-            await wHttpClient.request("http", App.domainSet, "/Manager/Delete", null, context, new
+            await wHttpClient.request("https", App.domainSet, "/Manager/Delete", null, context, new
             {
                 _ids = managers.Select((i) => i._id)
             });
@@ -221,9 +221,9 @@ namespace ZensaTor._Main
                 foreach (int i in indexes)
                 {
                     Manager manager = (listView.ItemsSource as List<Manager>)[i];
-                    // Year 1, January 2 stands in locally for the deletion date until the next
+                    // The current time stands in locally for the deletion date until the next
                     // refresh brings the server's value.
-                    manager.deletedDate = new DateTime(1, 1, 2).Date;
+                    manager.deletedDate = DateTime.UtcNow;
                     manager.changed();
                 }
             }
@@ -249,7 +249,7 @@ namespace ZensaTor._Main
                 requestTimeout = 5000
             };
             context.addRequestHeader("__auth", App.auth);
-            await wHttpClient.request("http", App.domainSet, "/Manager/DeleteCompletely", null, context, new
+            await wHttpClient.request("https", App.domainSet, "/Manager/DeleteCompletely", null, context, new
             {
                 _ids = managers.Select((i) => i._id)
             });

@@ -55,7 +55,7 @@ namespace ZensaTor._Main
                 requestTimeout = 10000
             };
             context.addRequestHeader("__auth", App.auth);
-            await wHttpClient.request("http", App.domainSet, "/Manager/StoreGetList", App.httpSuccessStatus, context);
+            await wHttpClient.request("https", App.domainSet, "/Manager/StoreGetList", App.httpSuccessStatus, context);
 
             IsEnabled = true;
 
@@ -243,7 +243,7 @@ namespace ZensaTor._Main
                 requestTimeout = 5000
             };
             context.addRequestHeader("__auth", App.auth);
-            await wHttpClient.request("http", App.domainSet, "/Manager/StoreDelete", null, context, new
+            await wHttpClient.request("https", App.domainSet, "/Manager/StoreDelete", null, context, new
             {
                 _ids = storeList.Select((i) => i._id)
             });
@@ -254,9 +254,9 @@ namespace ZensaTor._Main
                 foreach (int i in indexes)
                 {
                     Store store = (listView.ItemsSource as List<Store>)[i];
-                    // Year 1, January 2 stands in locally for the deletion date until the next
+                    // The current time stands in locally for the deletion date until the next
                     // refresh brings the server's value.
-                    store.deletedDate = new DateTime(1, 1, 2).Date;
+                    store.deletedDate = DateTime.UtcNow;
                     store.changed();
                 }
             }
@@ -280,7 +280,7 @@ namespace ZensaTor._Main
                 requestTimeout = 5000
             };
             context.addRequestHeader("__auth", App.auth);
-            await wHttpClient.request("http", App.domainSet, "/Manager/StoreDeleteCompletely", null, context, new
+            await wHttpClient.request("https", App.domainSet, "/Manager/StoreDeleteCompletely", null, context, new
             {
                 _ids = storeList.Select((i) => i._id)
             });
@@ -295,8 +295,10 @@ namespace ZensaTor._Main
                     Store.remove((listView.ItemsSource as List<Store>)[i]);
                     (listView.ItemsSource as List<Store>).RemoveAt(i);
                 }
-                // The plain list raises no change, so the view is told to read it again.
-                listView.Items.Refresh();
+                // The full list in Tag is rebuilt from the map Store.remove swapped in, so a removed
+                // store doesn't come back with the next search, and the view and count follow it.
+                listView.Tag = Store.getMap().Values.Order().ToList();
+                updateListView();
             }
             else if (context.responseContentBytes?.Length > 0)
             {

@@ -204,12 +204,12 @@ namespace ZensaTor._Manager
 			{
 				case Type.RegisterAnother:
 					hc.requestContent = $"_id={idEnc}&pw={pw1Enc}&name={System.Web.HttpUtility.UrlEncode(name)}&_bossId={bossIdEnc}";
-					await wHttpClient.request("http", App.domainSet, "/Manager/ManagerRegister", App.httpSuccessStatus, hc);
+					await wHttpClient.request("https", App.domainSet, "/Manager/ManagerRegister", App.httpSuccessStatus, hc);
 					break;
 				case Type.EditMe:
 				case Type.EditAnother:
 					hc.requestContent = $"_newId={idEnc}&newPw={pw1Enc}&name={System.Web.HttpUtility.UrlEncode(name)}";
-					await wHttpClient.request("http", App.domainSet, "/Manager/ManagerUpdate", App.httpSuccessStatus, hc);
+					await wHttpClient.request("https", App.domainSet, "/Manager/ManagerUpdate", App.httpSuccessStatus, hc);
 					break;
 			}
 

@@ -102,12 +102,12 @@ namespace ZensaTor._Store
 			{
 				case Type.Register:
 					hc.requestContent = $"_managerId={managerEnc}&name={System.Web.HttpUtility.UrlEncode(name)}";
-					await wHttpClient.request("http", App.domainSet, "/Manager/StoreRegister", App.httpSuccessStatus, hc);
+					await wHttpClient.request("https", App.domainSet, "/Manager/StoreRegister", App.httpSuccessStatus, hc);
 					break;
 				case Type.Edit:
 					var storeIdEnc = App.encDec.encryptStr(store!._id);
 					hc.requestContent = $"_storeId={storeIdEnc}&_managerId={managerEnc}&name={System.Web.HttpUtility.UrlEncode(name)}";
-					await wHttpClient.request("http", App.domainSet, "/Manager/StoreUpdate", App.httpSuccessStatus, hc);
+					await wHttpClient.request("https", App.domainSet, "/Manager/StoreUpdate", App.httpSuccessStatus, hc);
 					break;
 			}
 
