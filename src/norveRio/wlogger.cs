@@ -14,6 +14,7 @@ namespace norveRio
     {
         // Instância
         private static wLogger? logger;
+        private static readonly object initializeLock = new object();
 
         // Constantes
         protected const int bufferSize = 1024 * 1024;
@@ -53,9 +54,13 @@ namespace norveRio
         // Métodos
         public static void log(Exception exception, string? message = null)
         {
-            if (logger == null)
+            // Under the lock, two first calls create one logger, and none sees it half made.
+            lock (initializeLock)
             {
-                initialize();
+                if (logger == null)
+                {
+                    initialize();
+                }
             }
 
             // log initializes lazily. setPrintConsole and setPrintDebug don't, and throw before
@@ -65,9 +70,12 @@ namespace norveRio
 
         public static void log(string message)
         {
-            if (logger == null)
+            lock (initializeLock)
             {
-                initialize();
+                if (logger == null)
+                {
+                    initialize();
+                }
             }
 
             logger!._log(message);

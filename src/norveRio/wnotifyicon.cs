@@ -70,8 +70,9 @@ namespace norveRio
                     // Needs a running WPF Application, because GetResourceStream resolves pack
                     // URIs against it. The Bitmap copy lets the stream close right after decoding.
                     using (Stream iconStream = Application.GetResourceStream(new Uri(iconResourceAbsolutePath, UriKind.Absolute)).Stream)
+                    using (Image image = Image.FromStream(iconStream))
                     {
-                        return new Bitmap(Image.FromStream(iconStream));
+                        return new Bitmap(image);
                     }
                 }
                 catch
@@ -294,6 +295,12 @@ namespace norveRio
 
                 Application.Current.Dispatcher?.Invoke(() =>
                 {
+                    // No timer means the owner disposed the icon while this waited.
+                    if (dispatcherTimer == null)
+                    {
+                        return;
+                    }
+
                     Dispose();
 
                     // Criar definitivamente o ícone. Sem isso, ele fica em modo de espera e não é criado.
@@ -330,6 +337,16 @@ namespace norveRio
                 dispatcherTimer = null;
             }
 
+            // Bitmaps made from a resource path belong to this icon; a Menu's own bitmap stays its
+            // owner's. Disposing the strip disposes its items.
+            foreach (var menu in menus)
+            {
+                if (menu.icon == null)
+                {
+                    menu.menuItem?.Image?.Dispose();
+                }
+            }
+            notifyIcon?.ContextMenuStrip?.Dispose();
             notifyIcon?.Dispose();
             notifyIcon = null;
         }
