@@ -15,7 +15,7 @@ public static class Wmsc
     /// </summary>
     static readonly OnReceivedData _onReceivedData = new(onReceivedData);
     static bool _started = false;
-    static readonly byte[] sign = Encoding.ASCII.GetBytes("LANRENOR");
+    static readonly byte[] sign = Encoding.ASCII.GetBytes(WmscConst.Sign);
     static readonly string managerId0 = wCommon.bytesToHexString(Encoding.ASCII.GetBytes("KAFEMGR"));
 
     [UnmanagedFunctionPointer(CallingConvention.StdCall)]
@@ -61,7 +61,7 @@ public static class Wmsc
     public static void sendStatusRequest(IEnumerable<string> storeIds, bool detail)
     {
         // The packet is built once, and the same bytes are sent to every store in storeIds.
-        using var sendPacket = new wPacket2(sign, 1, 1);
+        using var sendPacket = new wPacket2(sign, WmscConst.Version, (byte)WmscPacketId.StatusRequest);
         sendPacket.write(detail);
         var bytes = sendPacket.getSpan();
 
@@ -175,7 +175,7 @@ public static class Wmsc
     public static void sendRemoteSupportRequest(string storeId, string counterId, uint requestId,
         byte[] ticketBytes, byte[] signature)
     {
-        using var sendPacket = new wPacket2(sign, 1, 42);
+        using var sendPacket = new wPacket2(sign, WmscConst.Version, (byte)WmscPacketId.RemoteSupportRequest);
         sendPacket.write(requestId);
         sendPacket.writeBytes(ticketBytes);
         sendPacket.writeBytes(signature);
