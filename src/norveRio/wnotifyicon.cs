@@ -246,11 +246,11 @@ namespace norveRio
 
             lock (this)
             {
-                var lastReregisterTime2 = lastReregisterTime;
+                var previousReregisterTime = lastReregisterTime;
 
                 lastReregisterTime = getTimerMs();
 
-                if (lastReregisterTime2 != 0)
+                if (previousReregisterTime != 0)
                 {
                     return;
                 }

@@ -12,7 +12,7 @@ namespace norveRio
         // Properties
         public static readonly DependencyProperty bracketWidthProperty = DependencyProperty.Register("bracketWidth", typeof(int), typeof(wTreeCanvas), new FrameworkPropertyMetadata(3));
         public static readonly DependencyProperty lineBrushProperty = DependencyProperty.Register("lineBrush", typeof(Brush), typeof(wTreeCanvas), new FrameworkPropertyMetadata(Brushes.Gray));
-        public static readonly DependencyProperty lineDashProperty = DependencyProperty.Register("lineDashArray", typeof(DoubleCollection), typeof(wTreeCanvas), new FrameworkPropertyMetadata(new DoubleCollection()
+        public static readonly DependencyProperty lineDashArrayProperty = DependencyProperty.Register("lineDashArray", typeof(DoubleCollection), typeof(wTreeCanvas), new FrameworkPropertyMetadata(new DoubleCollection()
         {
             1.0,
             0.0
@@ -54,11 +54,11 @@ namespace norveRio
         {
             get
             {
-                return (DoubleCollection)GetValue(lineDashProperty);
+                return (DoubleCollection)GetValue(lineDashArrayProperty);
             }
             set
             {
-                SetValue(lineDashProperty, value);
+                SetValue(lineDashArrayProperty, value);
             }
         }
 

@@ -131,7 +131,7 @@ public partial class ClientControl : UserControl
         public Lanrenor.ClientState? state { get; set; }
     }
 
-    static StateFilterItem ed(Lanrenor.ClientState state) => new() { name = Lanrenor.ClientStates.getName(state), state = state };
+    static StateFilterItem stateItem(Lanrenor.ClientState state) => new() { name = Lanrenor.ClientStates.getName(state), state = state };
 
     void fillStateFilter()
     {
@@ -144,10 +144,10 @@ public partial class ClientControl : UserControl
             stateComboBox.ItemsSource = new List<StateFilterItem>
             {
                 new() { name = L.i["Common_All"], state = null },
-                ed(Lanrenor.ClientState.InUse), ed(Lanrenor.ClientState.StaffInUse), ed(Lanrenor.ClientState.Idle),
-                ed(Lanrenor.ClientState.Offline), ed(Lanrenor.ClientState.Pending), ed(Lanrenor.ClientState.SeatMovePending),
-                ed(Lanrenor.ClientState.Paused), ed(Lanrenor.ClientState.ChargeWait), ed(Lanrenor.ClientState.Reserved),
-                ed(Lanrenor.ClientState.Maintenance),
+                stateItem(Lanrenor.ClientState.InUse), stateItem(Lanrenor.ClientState.StaffInUse), stateItem(Lanrenor.ClientState.Idle),
+                stateItem(Lanrenor.ClientState.Offline), stateItem(Lanrenor.ClientState.Pending), stateItem(Lanrenor.ClientState.SeatMovePending),
+                stateItem(Lanrenor.ClientState.Paused), stateItem(Lanrenor.ClientState.ChargeWait), stateItem(Lanrenor.ClientState.Reserved),
+                stateItem(Lanrenor.ClientState.Maintenance),
             };
             stateComboBox.SelectedIndex = Math.Max(selectedIndex, 0);
         }

@@ -30,23 +30,23 @@ namespace ZensaTor._Store
 		{
 			Title = L.i[isRegister ? "StoreEdit_TitleRegister" : "StoreEdit_TitleEdit"];
 
-			var menus = Manager.getMap().Values
+			var managers = Manager.getMap().Values
 				.Where(m => m.isDeleted == false)
 				.OrderBy(m => m.name)
 				.ThenBy(m => m._id)
 				.ToList();
 
-			managerComboBox.ItemsSource = menus;
+			managerComboBox.ItemsSource = managers;
 			registerButton.Content = CrudText.button(isRegister);
 
 			if (type == Type.Edit && store != null)
 			{
-				managerComboBox.SelectedItem = menus.FirstOrDefault(m => m._id == store._managerId);
+				managerComboBox.SelectedItem = managers.FirstOrDefault(m => m._id == store._managerId);
 				nameTextBox.Text = store.name;
 			}
 			else
 			{
-				managerComboBox.SelectedItem = menus.FirstOrDefault(m => m._id == App.id);
+				managerComboBox.SelectedItem = managers.FirstOrDefault(m => m._id == App.id);
 			}
 
 			nameTextBox.Focus();
