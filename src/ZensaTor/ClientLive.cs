@@ -47,7 +47,7 @@ public class ClientLive : INotifyPropertyChanged
         {
             // The comparison is ordinal, so _storeId must already be stored uppercased for a
             // match.
-            foreach (string k in map.Where((KeyValuePair<string, ClientLive> i) => string.Equals(i.Value._storeId, sid, StringComparison.Ordinal)).Select(static (KeyValuePair<string, ClientLive> i) => i.Key).ToList())
+            foreach (string k in map.Where(i => string.Equals(i.Value._storeId, sid, StringComparison.Ordinal)).Select(i => i.Key).ToList())
             {
                 map.Remove(k);
             }

@@ -45,8 +45,6 @@ namespace norveRio
 
         private static void showException(Exception exception)
         {
-            _ = $"0x{exception.HResult:X8} {exception.GetType()}: {exception.Message}!\r\n{exception.StackTrace}";
-
             var logger = Type.GetType("norveRio.wLogger")?.GetMethod("log", [typeof(Exception), typeof(string)]);
             if (logger == null)
                 return;

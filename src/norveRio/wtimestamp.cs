@@ -17,7 +17,7 @@ namespace norveRio
         {
             stopwatch = Stopwatch.StartNew();
             frequency = (ulong)Stopwatch.Frequency;
-            initCount = (ulong)(lastCount = (ulong)(stopwatch.ElapsedTicks));
+            initCount = lastCount = (ulong)stopwatch.ElapsedTicks;
         }
 
         public Time getCurrentAndDeltaMicro()

@@ -38,10 +38,9 @@ namespace ZensaTor._Store
 				if (existing.WindowState == WindowState.Minimized)
 					SystemCommands.RestoreWindow(existing);
 
-				var target = existing;
-				target.Dispatcher.BeginInvoke(new System.Action(() =>
+				existing.Dispatcher.BeginInvoke(new System.Action(() =>
 				{
-					target.Activate();
+					existing.Activate();
 				}), System.Windows.Threading.DispatcherPriority.ApplicationIdle);
 				return;
 			}
