@@ -128,7 +128,7 @@ namespace ZensaTor._Manager
 				return;
 			}
 
-			/// <summary><see cref="pwPasswordBox1">pwPasswordBox1</see>이 비어있으면(등록이 아닌 경우) 기존 비밀번호 변경 없음</summary>
+			// pwPasswordBox1이 비어있으면(등록이 아닌 경우) 기존 비밀번호 변경 없음
 			var pw1 = "";
 
 			if (manager == null || pwPasswordBox1.Password.Length > 0 || pwPasswordBox2.Password.Length > 0)
