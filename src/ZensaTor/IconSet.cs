@@ -1,5 +1,6 @@
 using System;
 using System.Windows.Media.Imaging;
+using norveRio;
 
 namespace ZensaTor
 {
@@ -10,7 +11,7 @@ namespace ZensaTor
 
         private static BitmapImage load(string name)
         {
-            BitmapImage image = new BitmapImage(new Uri("pack://application:,,,/Resources/" + name, UriKind.Absolute));
+            BitmapImage image = new BitmapImage(new Uri(wCommon.resourceAbsolutePath + name, UriKind.Absolute));
             image.Freeze();
             return image;
         }

@@ -7,7 +7,7 @@ namespace ZensaTor
     {
         public string id { get; set; }
         public string pw { get; set; }
-        public string language { get; set; } = "ko-kr";
+        public string language { get; set; } = L.defaultCode;
 
         public void load()
         {
@@ -17,7 +17,7 @@ namespace ZensaTor
             }
             if (string.IsNullOrEmpty(parsed.language))
             {
-                parsed.language = "ko-kr";
+                parsed.language = L.defaultCode;
             }
             App.setting = parsed;
         }
