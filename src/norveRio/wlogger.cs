@@ -138,13 +138,13 @@ namespace norveRio
             // Obter a lista de inner exceptions
             var list = new List<Exception>();
 
-            if (exception is AggregateException ex1)
+            if (exception is AggregateException aggregate)
             {
-                ReadOnlyCollection<Exception> innerExceptions = ex1.Flatten().InnerExceptions;
+                ReadOnlyCollection<Exception> innerExceptions = aggregate.Flatten().InnerExceptions;
 
                 if (innerExceptions.Count == 0)
                 {
-                    list.Add(ex1);
+                    list.Add(aggregate);
                 }
                 else
                 {
@@ -157,11 +157,11 @@ namespace norveRio
             }
 
             // Escrever os logs
-            foreach (var ex2 in list)
+            foreach (var ex in list)
             {
                 // Each flattened inner exception becomes its own entry carrying the same message
                 // prefix.
-                _log($"{(message == null ? "" : message + Environment.NewLine)}0x{ex2.HResult:X8} {ex2.GetType()}: {ex2.Message}{Environment.NewLine}{ex2.StackTrace}",
+                _log($"{(message == null ? "" : message + Environment.NewLine)}0x{ex.HResult:X8} {ex.GetType()}: {ex.Message}{Environment.NewLine}{ex.StackTrace}",
                     elapsedMs
                 );
             }

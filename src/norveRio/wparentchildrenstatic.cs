@@ -21,23 +21,23 @@ namespace norveRio
 
             // This is O(n²). Only the first matching parent is taken, so an item with several
             // candidate parents attaches to the earliest one in enumeration order.
-            foreach (var item1 in items)
+            foreach (var item in items)
             {
-                foreach (var item2 in items)
+                foreach (var parent in items)
                 {
-                    if (item1.isParent(item2))
+                    if (item.isParent(parent))
                     {
-                        item1.setParent(item2);
-                        item2.addChild(item1);
+                        item.setParent(parent);
+                        parent.addChild(item);
                         break;
                     }
                 }
 
                 // Items with no parent become roots. This includes items whose parent is absent
                 // from the input.
-                if (item1.getParent() == null) // Não encontrado
+                if (item.getParent() == null) // Não encontrado
                 {
-                    rootItems.Add(item1); // Root
+                    rootItems.Add(item); // Root
                 }
             }
 
@@ -47,27 +47,27 @@ namespace norveRio
 
             // Assigns depth recursively in pre-order, with children right after their parent. A
             // parent cycle would never reach a root, so those items are not output at all.
-            addItems = (items2, depth) =>
+            addItems = (levelItems, depth) =>
             {
-                foreach (var item1 in items2)
+                foreach (var item in levelItems)
                 {
-                    flattenItems.Add(item1);
-                    item1.setDepth(depth);
+                    flattenItems.Add(item);
+                    item.setDepth(depth);
 
-                    var item1Children = item1.getChildren();
+                    var itemChildren = item.getChildren();
 
-                    if (item1Children != null &&
-                        item1Children.Count != 0
+                    if (itemChildren != null &&
+                        itemChildren.Count != 0
                     )
                     {
                         if (sort)
                         {
                             // Sort uses the items' IComparable and fails at runtime if they don't
                             // implement it.
-                            item1Children.Sort();
+                            itemChildren.Sort();
                         }
 
-                        addItems(item1Children.Cast<T>(),
+                        addItems(itemChildren.Cast<T>(),
                             depth + 1
                         );
                     }
